@@ -24,7 +24,8 @@ public class ApiException : Exception
 /// </summary>
 public static class Api
 {
-    public const string Url = "https://blog.penfield.example/desk/api.php";
+    /// <summary>The environment variable BLOGDESK_API, when set, points Blog Desk at another website.</summary>
+    public static readonly string Url = Environment.GetEnvironmentVariable("BLOGDESK_API") ?? "https://blog.penfield.example/desk/api.php";
     private const string TokenTarget = "BlogDesk:token";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
@@ -134,4 +135,6 @@ public static class Api
     /// </summary>
     public static int I(JsonNode? n, string key) => n?[key] is JsonValue v && v.TryGetValue<int>(out var i) ? i : 0;
     public static JsonArray A(JsonNode? n, string key) => n?[key] as JsonArray ?? [];
+    /// <summary>S, or the fallback where that is empty.</summary>
+    public static string N(JsonNode? n, string key, string fallback) => S(n, key) is { Length: > 0 } s ? s : fallback;
 }

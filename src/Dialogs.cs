@@ -377,7 +377,7 @@ public class PersonDialog : FieldDialog
         CheckBox? send = null;
         if (adding)
         {
-            blogTitle = AddText("Their blog's name as their readers will see it (optional; \"" + N(null, "name", "Their name") + "'s Blog\" if left empty)", "", 60);
+            blogTitle = AddField("Their blog's name as their readers will see it (optional; \"" + N(null, "name", "Their name") + "'s Blog\" if left empty)", "", 60);
             send = AddCheck("&Email the setup code now (if emailing is set up under Edit > Options)", true);
         }
         var ok = AddButtons(adding ? "&Add and Set Up" : "&Save", true);

@@ -57,6 +57,21 @@ public class FieldDialog : Form
         return control;
     }
 
+    /// <summary>A labelled text box; a box that isn't enabled can be read but not changed.</summary>
+    protected TextBox AddField(string label, string text, int maxLength, bool enabled = true)
+        => AddField(label, new TextBox { Text = text, MaxLength = maxLength, ReadOnly = !enabled });
+
+    /// <summary>A labelled drop-down list, starting on the item at selected.</summary>
+    protected ComboBox AddCombo(string label, string[] items, int selected)
+    {
+        var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
+        combo.Items.AddRange(items);
+        combo.SelectedIndex = selected;
+        return AddField(label, combo);
+    }
+
+    protected CheckBox AddCheck(string text, bool on) => AddRow(new CheckBox { Text = text, Checked = on });
+
     /// <summary>A control spanning both columns (check boxes, read-only text).</summary>
     protected T AddRow<T>(T control) where T : Control
     {

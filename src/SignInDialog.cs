@@ -100,6 +100,8 @@ public class CodeDialog : FieldDialog
         AddField("&New password (at least 10 characters):", _pw, 320);
         AddField("Type the new password &again:", _pw2, 320);
         var ok = AddButtons(kind == "setup" ? "Create &Password" : "Reset &Password");
+        // None keeps the dialog open until the code is checked.
+        ok.DialogResult = DialogResult.None;
         ok.Click += async (_, _) =>
         {
             if (_user.Text.Trim().Length == 0) { Fail(_user, "Type your username."); return; }
