@@ -7,7 +7,7 @@ namespace BlogDesk;
 
 /// <summary>
 /// Keeps a secret (the website's token) with the username it belongs to, in a file in Log.Dir that
-/// only the current Windows user can decrypt.
+/// only the person signed in to this computer can decrypt.
 /// </summary>
 public static class CredentialStore
 {
@@ -24,7 +24,10 @@ public static class CredentialStore
         File.WriteAllBytes(PathOf(target), ProtectedData.Protect(plain, null, DataProtectionScope.CurrentUser));
     }
 
-    public static void Delete(string target) => File.Delete(PathOf(target));
+    public static void Delete(string target)
+    {
+        if (File.Exists(PathOf(target))) File.Delete(PathOf(target));
+    }
 
     /// <summary>A missing file, or one this user can't decrypt, gives null.</summary>
     private static JsonNode? Load(string target)
