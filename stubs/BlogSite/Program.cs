@@ -138,8 +138,8 @@ class Site
             case "post_save":
             {
                 string title = Needed(F("title"), "Give the post a title.");
-                var post = F("id") == "" ? new Post { Id = (++_next).ToString() } : OwnPost(me, F("id"));
-                if (post.Id != F("id")) me.Posts.Insert(0, post);
+                var post = F("id") == "" ? null : OwnPost(me, F("id"));
+                if (post == null) me.Posts.Insert(0, post = new Post { Id = (++_next).ToString() });
                 post.Title = title;
                 post.Topics = F("topics");
                 post.Body = F("body").Replace("\r\n", "\n");
