@@ -84,7 +84,7 @@ public class EditorForm : Form
         var back = ActiveControl;
         try
         {
-            var r = await CallAsync("post_save", new { id = _id, title = _title.Text.Trim(), topics = _topics.Text.Trim(), body = _body.Text.Replace("\r\n", "\n"), publish = publish ? "yes" : "no" });
+            var r = await CallAsync("post_save", new { id = _id, title = _title.Text.Trim(), topics = _topics.Text.Trim(), body = Body, publish = publish ? "yes" : "no" });
             _id = S(r["post"], "id");
             Text = _title.Text.Trim() + " - Blog Desk";
             Changed = true;
@@ -98,12 +98,15 @@ public class EditorForm : Form
         }
     }
 
+    /// <summary>The text with the website's \n line breaks.</summary>
+    private string Body => _body.Text.Replace("\r\n", "\n");
+
     /// <summary>Shows the post as the blog would, from a temporary page in the web browser.</summary>
     private async Task PreviewAsync()
     {
         try
         {
-            var r = await CallAsync("preview", new { title = _title.Text.Trim(), body = _body.Text.Replace("\r\n", "\n") });
+            var r = await CallAsync("preview", new { title = _title.Text.Trim(), body = Body });
             string file = Path.Combine(Path.GetTempPath(), "BlogDesk-preview.html");
             File.WriteAllText(file, S(r, "html"));
             Ui.Open(file);

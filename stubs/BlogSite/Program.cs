@@ -18,7 +18,7 @@ string outbox = app.Configuration["outbox"] ?? Path.Combine(Path.GetTempPath(), 
 Directory.CreateDirectory(outbox);
 Console.WriteLine("Emails go to " + outbox);
 byte[] installer = Encoding.UTF8.GetBytes($"Blog Desk {latest} installer (stand-in)\n");
-var site = new Site();
+var site = new Site(outbox, latest, installer);
 
 app.MapGet("/desk/BlogDeskSetup.exe", () => Results.Bytes(installer, "application/octet-stream"));
 app.MapPost("/desk/api.php", async (HttpContext ctx) =>
@@ -29,7 +29,7 @@ app.MapPost("/desk/api.php", async (HttpContext ctx) =>
     {
         var q = await JsonNode.ParseAsync(ctx.Request.Body) as JsonObject ?? throw new Refused(400, "The request wasn't a JSON object.");
         string auth = ctx.Request.Headers.Authorization.ToString();
-        lock (site) reply = site.Handle(q, auth.StartsWith("Bearer ") ? auth[7..] : "", $"http://{ctx.Request.Host}/", outbox, latest, installer);
+        lock (site) reply = site.Handle(q, auth.StartsWith("Bearer ") ? auth[7..] : "", $"http://{ctx.Request.Host}/");
         reply["ok"] = true;
     }
     catch (Refused r) { status = r.Status; reply = new JsonObject { ["ok"] = false, ["error"] = r.Message }; }
@@ -65,7 +65,8 @@ class TrashItem
     public Post? Post;
 }
 
-class Site
+/// <summary>Every account, post and deleted thing; emails go to outbox, and latest is the version offered with installer.</summary>
+class Site(string outbox, string latest, byte[] installer)
 {
     private readonly Dictionary<string, Person> _people = new();
     private readonly Dictionary<string, string> _tokens = new();
@@ -79,7 +80,7 @@ class Site
         "Words between *stars* are emphasised.\n" +
         "Everything else shows exactly as typed.";
 
-    public JsonObject Handle(JsonObject q, string token, string root, string outbox, string latest, byte[] installer)
+    public JsonObject Handle(JsonObject q, string token, string root)
     {
         string F(string key) => q[key]?.ToString() ?? "";
         string action = F("action");
@@ -105,7 +106,7 @@ class Site
             {
                 var p = Find(F("username"));
                 p.ResetCode = Code();
-                Email(outbox, p, "Reset your Blog Desk password", $"Your code to reset your password is {p.ResetCode}.");
+                Email(p, "Reset your Blog Desk password", $"Your code to reset your password is {p.ResetCode}.");
                 return new() { ["message"] = $"We emailed a 6-digit reset code to {p.Name}'s email address." };
             }
             case "setup":
@@ -226,7 +227,7 @@ class Site
                 p.BlogTitle = F("blog_title").Trim() is { Length: > 0 } t ? t : p.Name + "'s Blog";
                 _people[user] = p;
                 if (F("send") != "yes") return new() { ["message"] = $"{p.Name} is added. Their setup code is {p.SetupCode}; it wasn't emailed." };
-                Email(outbox, p, "Your new blog", $"You have a new blog at {root}{user}/. Your setup code is {p.SetupCode}.");
+                Email(p, "Your new blog", $"You have a new blog at {root}{user}/. Your setup code is {p.SetupCode}.");
                 return new() { ["message"] = $"{p.Name} is added, and their setup code is emailed to {p.Email}." };
             }
             case "person_save":
@@ -239,7 +240,7 @@ class Site
             {
                 var p = Find(F("username"));
                 p.SetupCode = Code();
-                Email(outbox, p, "Your new setup code", $"Your new setup code for {root}{p.Username}/ is {p.SetupCode}.");
+                Email(p, "Your new setup code", $"Your new setup code for {root}{p.Username}/ is {p.SetupCode}.");
                 return new() { ["message"] = $"A new setup code is emailed to {p.Email}." };
             }
             case "person_delete":
@@ -302,7 +303,7 @@ class Site
         return html.Append("</body></html>\n").ToString();
     }
 
-    private static void Email(string outbox, Person p, string subject, string text)
+    private void Email(Person p, string subject, string text)
     {
         string mail = $"To: {p.Name} <{p.Email}>\nSubject: {subject}\n\n{text}\n";
         File.WriteAllText(Path.Combine(outbox, $"{DateTime.Now:yyyyMMdd-HHmmss-fff}-{p.Username}.txt"), mail);
