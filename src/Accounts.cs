@@ -29,13 +29,10 @@ public static class Api
     private const string TokenTarget = "BlogDesk:token";
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
-    /// <summary>
-    /// This literal must stay equal to TokenTarget, or the token Keep saves won't be found on the
-    /// next start.
-    /// </summary>
-    public static string? Token { get; private set; } = CredentialStore.Read("BlogDesk:token");
+    /// <summary>The token Keep saved, read again on the next start.</summary>
+    public static string? Token { get; private set; } = CredentialStore.Read(TokenTarget);
     /// <summary>The username that token belongs to, saved with it.</summary>
-    public static string Username { get; private set; } = CredentialStore.ReadUser("BlogDesk:token") ?? "";
+    public static string Username { get; private set; } = CredentialStore.ReadUser(TokenTarget) ?? "";
 
     public static string Help { get; set; } = "";
     public static bool SignedIn => !string.IsNullOrEmpty(Token);
