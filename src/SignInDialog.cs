@@ -24,42 +24,40 @@ public class SignInDialog : FieldDialog
         var ok = AddButtons("&Sign In", true);
         ok.DialogResult = DialogResult.None;
 
-        var signup = new Button { Text = "I &have a setup code...", AutoSize = true };
+        var setupCode = new Button { Text = "I &have a setup code...", AutoSize = true };
         var forgot = new Button { Text = "&Forgot Password...", AutoSize = true };
         // Both extra buttons go into the same container as Sign In.
-        ok.Parent!.Controls.Add(signup);
+        ok.Parent!.Controls.Add(setupCode);
         ok.Parent.Controls.Add(forgot);
 
         ok.Click += async (_, _) =>
         {
-            // Name is this dialog's own property, the trimmed lower-case username, and it hides
-            // Control.Name.
-            if (Name.Length == 0) { Fail(_user, "Type your username."); return; }
+            if (Username.Length == 0) { Fail(_user, "Type your username."); return; }
             if (_pw.Text.Length == 0) { Fail(_pw, "Type your password."); return; }
             ok.Enabled = false; UseWaitCursor = true;
-            try { await Api.SignInAsync(Name, _pw.Text); DialogResult = DialogResult.OK; }
+            try { await Api.SignInAsync(Username, _pw.Text); DialogResult = DialogResult.OK; }
             catch (ApiException ex) { Sounds.Play(Sound.Problem); Fail(_pw, ex.Message); }
             finally { if (!IsDisposed) { ok.Enabled = true; UseWaitCursor = false; } }
         };
 
-        signup.Click += (_, _) =>
+        setupCode.Click += (_, _) =>
         {
             // Starts from the username typed so far. If the code signs the person in, this dialog
             // closes with OK as well.
-            using var d = new CodeDialog("setup", Name, "Type your username and the 6-digit setup code from the email that said you have a new blog, then choose your password.");
+            using var d = new CodeDialog("setup", Username, "Type your username and the 6-digit setup code from the email that said you have a new blog, then choose your password.");
             if (d.ShowDialog(this) == DialogResult.OK) { Message = d.Message; DialogResult = DialogResult.OK; }
         };
 
         forgot.Click += async (_, _) =>
         {
-            if (Name.Length == 0) { Fail(_user, "Type your username first, then choose Forgot Password."); return; }
+            if (Username.Length == 0) { Fail(_user, "Type your username first, then choose Forgot Password."); return; }
             forgot.Enabled = false;
             try
             {
                 // Asks the website to email a reset code for this username. Its answer opens the
                 // code dialog's text.
-                var r = await Api.CallAsync("forgot", new { username = Name });
-                using var d = new CodeDialog("reset", Name, Api.S(r, "message") + " Type the code here and choose a new password.");
+                var r = await Api.CallAsync("forgot", new { username = Username });
+                using var d = new CodeDialog("reset", Username, Api.S(r, "message") + " Type the code here and choose a new password.");
                 if (d.ShowDialog(this) == DialogResult.OK) { Message = d.Message; DialogResult = DialogResult.OK; }
             }
             catch (ApiException ex) { Sounds.Play(Sound.Problem); MessageBox.Show(this, ex.Message, Text); }
@@ -71,9 +69,9 @@ public class SignInDialog : FieldDialog
     }
 
     /// <summary>
-    /// For example, " Sam " becomes "sam".
+    /// The typed username, trimmed and lower-cased: " Sam " becomes "sam".
     /// </summary>
-    private string Name => _user.Text.Trim().ToLowerInvariant();
+    private string Username => _user.Text.Trim().ToLowerInvariant();
 }
 
 /// <summary>
