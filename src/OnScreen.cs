@@ -2,7 +2,7 @@
 // watching Blog Desk's window rather than listening to it.
 // Nothing may take the keyboard focus or block the user.
 
-using Inv = System.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 
 namespace BlogDesk;
 
@@ -86,8 +86,7 @@ public static class OnScreen
         {
             base.OnPaint(e);
             var bounds = new System.Drawing.Rectangle(Pad, Pad, ClientSize.Width - 2 * Pad, ClientSize.Height - 2 * Pad);
-            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, _text, _font, bounds, ForeColor,
-                System.Windows.Forms.TextFormatFlags.WordBreak | System.Windows.Forms.TextFormatFlags.NoPrefix);
+            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, _text, _font, bounds, ForeColor, Flags);
             ControlPaint.DrawBorder(e.Graphics, ClientRectangle, System.Drawing.SystemColors.WindowFrame, ButtonBorderStyle.Solid);
         }
 
@@ -95,8 +94,7 @@ public static class OnScreen
         {
             _text = text;
             AccessibleName = text;
-            var size = System.Windows.Forms.TextRenderer.MeasureText(text, _font, new System.Drawing.Size(MaxWidth, 0),
-                System.Windows.Forms.TextFormatFlags.WordBreak | System.Windows.Forms.TextFormatFlags.NoPrefix);
+            var size = System.Windows.Forms.TextRenderer.MeasureText(text, _font, new System.Drawing.Size(MaxWidth, 0), Flags);
             // The width is capped at MaxWidth, plus padding on both sides and 2 for the border. A
             // 300-wide text gives 326, and any longer line gives 446.
             var w = Math.Min(MaxWidth, size.Width) + 2 * Pad + 2;
@@ -129,7 +127,7 @@ public static class OnScreen
         private static readonly IntPtr HWND_TOPMOST = new(-1);
         private const uint SWP_NOACTIVATE = 0x0010, SWP_SHOWWINDOW = 0x0040;
 
-        [Inv.DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int cmd);
-        [Inv.DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr hWnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
+        [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hWnd, int cmd);
+        [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr hWnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
     }
 }
