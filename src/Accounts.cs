@@ -132,6 +132,4 @@ public static class Api
     /// </summary>
     public static int I(JsonNode? n, string key) => n?[key] is JsonValue v && v.TryGetValue<int>(out var i) ? i : 0;
     public static JsonArray A(JsonNode? n, string key) => n?[key] as JsonArray ?? [];
-    /// <summary>S, or the fallback where that is empty.</summary>
-    public static string N(JsonNode? n, string key, string fallback) => S(n, key) is { Length: > 0 } s ? s : fallback;
 }

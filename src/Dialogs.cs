@@ -277,8 +277,7 @@ public class PeopleWindow : ListWindow
         AddButton("Send a New &Setup Code", ResendAsync);
         AddButton("Open Their &Blog", () => { if (Sel() is { } p) { Ui.Open(S(p, "blog_url")); } return Task.CompletedTask; });
         AddButton("&Remove...", RemoveAsync);
-        var close = AddButton("&Close", () => { Close(); return Task.CompletedTask; });
-        CancelButton = close;
+        CancelButton = AddButton("&Close", () => { Close(); return Task.CompletedTask; });
         // With KeyPreview, Ctrl+N reaches the form even when a button or the list has focus.
         KeyPreview = true;
         KeyDown += async (_, e) => { if (e.Control && e.KeyCode == Keys.N) { e.SuppressKeyPress = true; await AddAsync(); } };
@@ -367,7 +366,7 @@ public class PersonDialog : FieldDialog
     public PersonDialog(JsonNode? person) : base((person == null ? "Add a Person" : "Change " + S(person, "name")) + " - Blog Desk")
     {
         bool adding = person == null;
-        var user = AddField("Username (becomes their blog's address)", string.Join(" ", S(person, "username")), 1 << 22, adding);
+        var user = AddField("Username (becomes their blog's address)", S(person, "username"), 1 << 22, adding);
         var name = AddField("Name", S(person, "name"), 1 << 22);
         var email = AddField("Email", S(person, "email"), 1 << 22);
         // New people and everyone whose role isn't "owner" start on Writer, index 0; owners start
@@ -377,7 +376,7 @@ public class PersonDialog : FieldDialog
         CheckBox? send = null;
         if (adding)
         {
-            blogTitle = AddField("Their blog's name as their readers will see it (optional; \"" + N(null, "name", "Their name") + "'s Blog\" if left empty)", "", 60);
+            blogTitle = AddField("Their blog's name as their readers will see it (optional; \"Their name's Blog\" if left empty)", "", 60);
             send = AddCheck("&Email the setup code now (if emailing is set up under Edit > Options)", true);
         }
         var ok = AddButtons(adding ? "&Add and Set Up" : "&Save", true);

@@ -305,8 +305,8 @@ public class MainForm : Form
     {
         var post = Selected();
         if (post == null) return;
-        if (await Deleting.PostAsync(this, post)) await LoadAsync();
-        else await LoadAsync();
+        await Deleting.PostAsync(this, post);
+        await LoadAsync();
     }
 
     /// <summary>Checks for a new version and offers to install it.</summary>

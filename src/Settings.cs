@@ -14,9 +14,8 @@ public class BlogSettingsDialog : FieldDialog
     {
         var title = AddField("Blog &name:", new TextBox { Text = Api.S(s, "title") }, 420);
         var tagline = AddField("&Line under the name (optional):", new TextBox { Text = Api.S(s, "tagline") }, 420);
-        const string aboutLabel = "&About page (empty for none; same formatting as posts):";
         // The website's text uses \n, and a TextBox shows line breaks only for \r\n.
-        var about = AddField(aboutLabel, new TextBox { Text = Api.S(s, "about").Replace("\n", "\r\n"), Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 160 }, 420);
+        var about = AddField("&About page (empty for none; same formatting as posts):", new TextBox { Text = Api.S(s, "about").Replace("\n", "\r\n"), Multiline = true, AcceptsReturn = true, ScrollBars = ScrollBars.Vertical, Height = 160 }, 420);
         // Minimum and Maximum are set before Value, and the clamp keeps Value inside them, because
         // an out-of-range Value throws. A missing or 0 per_page shows 10, 80 shows 50, and 1 shows
         // 3.
