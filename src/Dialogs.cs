@@ -170,7 +170,7 @@ public abstract class ListWindow : Form
     /// Returns null for no selection and for the placeholder row, which has an index but no item,
     /// so every action simply does nothing on an empty list.
     /// </summary>
-    protected JsonNode? Sel() => List.SelectedIndex < 0 || List.SelectedIndex >= Items.Count ? null : Items[List.SelectedIndex];
+    protected JsonNode? Selected() => List.SelectedIndex < 0 || List.SelectedIndex >= Items.Count ? null : Items[List.SelectedIndex];
 
     protected void Fill(IEnumerable<JsonNode> items, Func<JsonNode, string> text, string empty)
     {
@@ -229,7 +229,7 @@ public class TrashWindow : ListWindow
 
     private async Task RestoreAsync()
     {
-        if (Sel() is not { } it)
+        if (Selected() is not { } it)
         {
             return;
         }
@@ -248,7 +248,7 @@ public class TrashWindow : ListWindow
 
     private async Task PurgeAsync()
     {
-        if (Sel() is not { } it)
+        if (Selected() is not { } it)
         {
             return;
         }
@@ -275,7 +275,7 @@ public class PeopleWindow : ListWindow
         AddButton("&Add a Person... (Ctrl+N)", AddAsync);
         AddButton("&Change...", ChangeAsync);
         AddButton("Send a New &Setup Code", ResendAsync);
-        AddButton("Open Their &Blog", () => { if (Sel() is { } p) { Ui.Open(S(p, "blog_url")); } return Task.CompletedTask; });
+        AddButton("Open Their &Blog", () => { if (Selected() is { } p) { Ui.Open(S(p, "blog_url")); } return Task.CompletedTask; });
         AddButton("&Remove...", RemoveAsync);
         CancelButton = AddButton("&Close", () => { Close(); return Task.CompletedTask; });
         // With KeyPreview, Ctrl+N reaches the form even when a button or the list has focus.
@@ -311,7 +311,7 @@ public class PeopleWindow : ListWindow
 
     private async Task ChangeAsync()
     {
-        if (Sel() is not { } p)
+        if (Selected() is not { } p)
         {
             return;
         }
@@ -325,7 +325,7 @@ public class PeopleWindow : ListWindow
 
     private async Task ResendAsync()
     {
-        if (Sel() is not { } p)
+        if (Selected() is not { } p)
         {
             return;
         }
@@ -341,7 +341,7 @@ public class PeopleWindow : ListWindow
 
     private async Task RemoveAsync()
     {
-        if (Sel() is not { } p)
+        if (Selected() is not { } p)
         {
             return;
         }
