@@ -65,7 +65,7 @@ public class SignInDialog : FieldDialog
         };
 
         // With a remembered username, the cursor starts in the password box.
-        Shown += (_, _) => (_user.Text.Length > 0 ? (Control)_pw : _user).Focus();
+        Shown += (_, _) => (_user.Text.Length > 0 ? _pw : _user).Focus();
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public class CodeDialog : FieldDialog
             finally { if (!IsDisposed) ok.Enabled = true; }
         };
         // With a username given, the cursor starts in the code box.
-        Shown += (_, _) => (username.Length > 0 ? (Control)_code : _user).Focus();
+        Shown += (_, _) => (username.Length > 0 ? _code : _user).Focus();
     }
 }
 
