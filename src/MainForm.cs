@@ -151,9 +151,7 @@ public class MainForm : Form
                 Item("Check for &Updates", Keys.None, () => CheckUpdateAsync(false)),
                 Item("&About Blog Desk", Keys.None, () =>
                 {
-                    // Any "+" suffix in the product version is dropped, so "1.2.0+abc" shows as
-                    // "1.2.0".
-                    MessageBox.Show(this, "Blog Desk " + Application.ProductVersion.Split('+')[0] + "\r\nWrite your blog at blog.nordatia.net without visiting a website. Plain, fully accessible pages, no WordPress.\r\nCopyright 2026 Syrono Taltelio.", "About Blog Desk");
+                    MessageBox.Show(this, "Blog Desk " + Updater.CurrentDisplay + "\r\nWrite your blog at blog.nordatia.net without visiting a website. Plain, fully accessible pages, no WordPress.\r\nCopyright 2026 Syrono Taltelio.", "About Blog Desk");
                     return Task.CompletedTask;
                 })),
         });

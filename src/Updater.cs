@@ -9,7 +9,10 @@ public static class Updater
 {
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromMinutes(30) };
 
-    /// <summary>The running version, such as "1.0.0".</summary>
+    /// <summary>
+    /// The running version. Any "+" suffix in the product version is dropped, so "1.2.0+abc" shows
+    /// as "1.2.0".
+    /// </summary>
     public static string CurrentDisplay => Application.ProductVersion.Split('+')[0];
 
     /// <summary>The newer version's number, installer address and SHA-256, or null when this one is the newest.</summary>
