@@ -404,7 +404,7 @@ public class JobTests : DeskTest
         Menu(main, "Check for Updates");
         await Box("Yes");
         await Until(() => main.IsDisposed, "the window to close for the installer");
-        var installer = OpenedAddresses().Last();
+        var installer = await Until(() => OpenedAddresses().LastOrDefault(), "the installer to start");
         Assert.EndsWith("BlogDeskSetup-1.0.1.exe", installer);
         Assert.StartsWith("Blog Desk 1.0.1 installer", File.ReadAllText(installer));
     });
